@@ -59,7 +59,8 @@ namespace GARVAREN
 				}
 				else
 				{
-					client.UseDefaultCredentials = true;
+					// The same as UseDefaultCredentials = true, whose setter Mono does not implement.
+					client.Credentials = CredentialCache.DefaultNetworkCredentials;
 				}
 				
 				return true;
