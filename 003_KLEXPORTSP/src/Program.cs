@@ -4,6 +4,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
 using KL_EXPORT_SP.Properties;
+using kl_export_the.Utility;
 
 namespace KL_EXPORT_SP
 {
