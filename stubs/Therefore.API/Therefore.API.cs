@@ -93,19 +93,24 @@ namespace Therefore.API
 		/// </summary>
 		internal XmlNodeList Categories(string sCondition)
 		{
-			// Store throws when the server is not connected.
-			return Store == null ? null : _xmlCategories.SelectNodes("/Categories/Category" + sCondition);
+			CheckConnected();
+			return _xmlCategories.SelectNodes("/Categories/Category" + sCondition);
 		}
 
 		internal string Store
 		{
 			get
 			{
-				if (_sStore == null)
-				{
-					throw new InvalidOperationException("Not connected to the server.");
-				}
+				CheckConnected();
 				return _sStore;
+			}
+		}
+
+		private void CheckConnected()
+		{
+			if (!Connected)
+			{
+				throw new InvalidOperationException("Not connected to the server.");
 			}
 		}
 	}
