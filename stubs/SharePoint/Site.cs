@@ -263,6 +263,7 @@ namespace SharePointStandIn
         {
             if (!FolderExists(folder))
                 throw new ArgumentException("Folder '" + folder + "' does not exist.");
+            // The result is 0; the vUrls out parameter follows it, and Call closes that element.
             writer.WriteString("0");
             writer.WriteEndElement();
             writer.WriteStartElement("vUrls", SharePointNamespace);
