@@ -411,8 +411,8 @@ namespace kl_export_the
 			string sDocTitle;
 
 
-			// The inner catches set LastError and rethrow, so this outer catch can delete the temp
-			// file and return false.
+			// The inner catches set LastError and rethrow, so this outer catch can close the
+			// document, delete the temp file and return false.
 			try
 			{
 				// setting Category ----------------------------------------
@@ -498,6 +498,12 @@ namespace kl_export_the
 			}
 			catch
 			{
+				try
+				{
+					theDoc.Close();
+				}
+				catch {}
+
 				try
 				{
 					File.Delete(sTempFilePath);
@@ -646,6 +652,12 @@ namespace kl_export_the
 			}
 			catch
 			{
+				try
+				{
+					theDoc.Close();
+				}
+				catch {}
+
 				try
 				{
 					File.Delete(sTempFilePath);

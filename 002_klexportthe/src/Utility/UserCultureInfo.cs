@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace kl_export_the.Utility
 {
@@ -80,9 +81,9 @@ namespace kl_export_the.Utility
 		/// <returns></returns>
 		public string GetEditFormatMoneyPattern()
 		{			
-			// Builds a regex of digits, optionally followed by the currency separator and 1 to
-			// CurrencyDecimalDigits digits. With default en-US settings this gives \d+(.\d{1,2})?
-			return @"\d+(" + NumberFormat.CurrencyDecimalSeparator + @"\d{1," 
+			// Builds a regex of digits, optionally followed by the escaped currency separator and 1
+			// to CurrencyDecimalDigits digits. With default en-US settings this gives \d+(\.\d{1,2})?
+			return @"\d+(" + Regex.Escape(NumberFormat.CurrencyDecimalSeparator) + @"\d{1," 
 				+ NumberFormat.CurrencyDecimalDigits + "})?";
 		}
 
