@@ -112,17 +112,20 @@ namespace Tests
                 + "<Document" + attributes + " folder=\"c/d\" file=\"" + dir + "/report.pdf\"><Field Name=\"Title\">Report</Field><Field Name=\"Amount\">12.5</Field><Field Name=\"Colour\">red</Field></Document>"
                 + "<Document" + attributes + " folder=\"c\"><Field Name=\"Title\">No file</Field></Document>"
                 + "<Document" + attributes + " folder=\"c\" file=\"" + dir + "/missing.pdf\"/>"
-                + "<Document" + attributes + " folder=\"\" file=\"" + dir + "/invoice.pdf\"><Field Name=\"Title\">Invoice</Field></Document></Documents>");
+                + "<Document" + attributes + " folder=\"\" file=\"" + dir + "/invoice.pdf\"><Field Name=\"Title\">Invoice</Field></Document>"
+                // A third upload waits for a connection that an earlier one left open.
+                + "<Document" + attributes + " folder=\"c\" file=\"" + dir + "/invoice.pdf\"><Field Name=\"Title\">Third</Field></Document></Documents>");
 
             Assert.Equal(1, Run("<Action>ExportFile</Action>" + Library + "<ContentTypeID>" + Document + "</ContentTypeID><ExportFile>" + dir + "/export.xml</ExportFile>"));
 
             XmlDocument errors = Load("errors.xml");
-            Assert.Equal(new[] { "Warning", "Error", "Error", "" }, errors.SelectNodes("/Logs/Status").Cast<XmlNode>().Select(s => s.FirstChild == null ? "" : s.FirstChild.Name));
+            Assert.Equal(new[] { "Warning", "Error", "Error", "", "" }, errors.SelectNodes("/Logs/Status").Cast<XmlNode>().Select(s => s.FirstChild == null ? "" : s.FirstChild.Name));
             Assert.Equal("Field 'Colour' does not exist in content type:'Document'", errors.SelectSingleNode("/Logs/Status/Warning/@Description").Value);
             XmlElement report = (XmlElement)Load("store/items.xml").SelectSingleNode("/Items/Item[@FileRef='sites/demo/Shared Documents/c/d/report.pdf']");
             Assert.Equal("Document|Report|12.5|", report.GetAttribute("ContentType") + "|" + report.GetAttribute("Title") + "|" + report.GetAttribute("Amount") + "|" + report.GetAttribute("Colour"));
             Assert.Equal("report", File.ReadAllText(Path.Combine(dir, "store/sites/demo/Shared Documents/c/d/report.pdf")));
             Assert.Equal(new[] { "Invoice" }, Values("store/items.xml", "/Items/Item[@FileRef='sites/demo/Shared Documents/invoice.pdf']/@Title"));
+            Assert.Equal(new[] { "Third" }, Values("store/items.xml", "/Items/Item[@FileRef='sites/demo/Shared Documents/c/invoice.pdf']/@Title"));
         }
 
         [Theory]

@@ -40,7 +40,12 @@ namespace Tests
         {
             using (Process process = Start(exe, "\"-RequestFile:" + requestFile + "\"", storeVariable, store))
             {
-                process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEndAsync();
+                // A run that hangs is ended, so that its test fails instead of waiting.
+                if (!process.WaitForExit(30000))
+                {
+                    process.Kill();
+                }
                 process.WaitForExit();
                 return process.ExitCode;
             }

@@ -103,7 +103,7 @@ namespace KL_EXPORT_SP
             // file holds only this run's entries.
             XMLError errors = new XMLError(request.ErrorFile);
 
-            if ((request.Action == "") && (request.Url == "") && (request.ErrorFile == ""))
+            if ((request.Action == "") || (request.Url == "/") || (request.ErrorFile == ""))
             {
                 errors.AppendError(XMLError.errorType.Error, "0", "Required parameters are missing");
                 log.StopChrono();

@@ -177,7 +177,7 @@ namespace SharePointStandIn
 
         /// <summary>
         /// GetListItems: the items below the list root, or below QueryOptions' Folder (relative to
-        /// the root), that meet every Eq condition of the query. Scope RecursiveAll gives files and
+        /// the root), that meet the query's Where condition. Scope RecursiveAll gives files and
         /// folders at any depth, Recursive files only, and no scope the folder's direct children.
         /// </summary>
         void WriteItems(XmlWriter writer, XmlDocument request)
@@ -189,13 +189,12 @@ namespace SharePointStandIn
                 folder += "/" + folderOption.InnerText.Trim('/');
             XmlElement view = (XmlElement)request.SelectSingleNode("//*[local-name()='QueryOptions']/*[local-name()='ViewAttributes']");
             string scope = view == null ? "" : view.GetAttribute("Scope");
-            XmlNodeList conditions = request.SelectNodes("//*[local-name()='Where']//*[local-name()='Eq']");
+            XmlElement where = (XmlElement)request.SelectSingleNode("//*[local-name()='Where']");
+            Func<XmlElement, bool> condition = where == null ? (i => true) : Condition(where);
 
             List<XmlElement> rows = ItemsOf(list).Where(i =>
                 (scope == "" ? Parent(i.GetAttribute("FileRef")) == folder : i.GetAttribute("FileRef").StartsWith(folder + "/"))
-                && (scope != "Recursive" || i.GetAttribute("FSObjType") == "0")
-                && conditions.Cast<XmlElement>().All(c => i.GetAttribute(((XmlElement)c.SelectSingleNode("*[local-name()='FieldRef']")).GetAttribute("Name"))
-                    == c.SelectSingleNode("*[local-name()='Value']").InnerText)).ToList();
+                && (scope != "Recursive" || i.GetAttribute("FSObjType") == "0") && condition(i)).ToList();
 
             writer.WriteStartElement("listitems", SharePointNamespace);
             writer.WriteAttributeString("xmlns", "rs", null, RowsetNamespace);
@@ -214,6 +213,29 @@ namespace SharePointStandIn
             }
             writer.WriteEndElement();
             writer.WriteEndElement();
+        }
+
+        /// <summary>
+        /// A CAML condition as a test of an item: Where holds one condition, And two, and Eq
+        /// compares a field with a value. Any other shape is refused as an invalid query.
+        /// </summary>
+        static Func<XmlElement, bool> Condition(XmlElement element)
+        {
+            List<XmlElement> children = element.ChildNodes.OfType<XmlElement>().ToList();
+            if (element.LocalName == "Eq")
+            {
+                string name = ((XmlElement)element.SelectSingleNode("*[local-name()='FieldRef']")).GetAttribute("Name");
+                string value = element.SelectSingleNode("*[local-name()='Value']").InnerText;
+                return i => i.GetAttribute(name) == value;
+            }
+            if (element.LocalName == "Where" && children.Count == 1)
+                return Condition(children[0]);
+            if (element.LocalName == "And" && children.Count == 2)
+            {
+                Func<XmlElement, bool> first = Condition(children[0]), second = Condition(children[1]);
+                return i => first(i) && second(i);
+            }
+            throw new ArgumentException("Invalid query: " + element.LocalName + " holds " + children.Count + " conditions.");
         }
 
         /// <summary>

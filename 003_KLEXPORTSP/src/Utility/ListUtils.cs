@@ -1,8 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security;
+using System.Text.RegularExpressions;
 using System.Xml;
 using KL_EXPORT_SP.WebServiceLists;
 using KL_EXPORT_SP.WebServiceSiteData;
@@ -242,6 +244,7 @@ namespace KL_EXPORT_SP.Utility
             {
                 TraceLog.WriteLog(LogLevel.Error, "Fields not found for library:" + exDoc.LibraryID + " and Content Type:" + exDoc.ContentTypeID);
                 XMLLog.AddStatus("Error", "Fields not found for library:" + exDoc.LibraryID + " and Content Type:" + exDoc.ContentTypeID);
+                return;
             }
 
             TraceLog.WriteLog(LogLevel.Verbose, "Create folder if needed:" + exDoc.FolderURL);
@@ -320,9 +323,9 @@ namespace KL_EXPORT_SP.Utility
                 {
                     String FieldName = newNode.Attributes["Name"].Value;
                     // Only fields present in the filtered content type definition are sent, and
-                    // the others produce a warning. The name sits inside a single-quoted XPath
-                    // literal, so a name holding an apostrophe makes the query throw.
-                    if (RunXPathQuery(xmlContentTypeDoc, "/Fields/sp:Field[@Name='" + FieldName + "']").Count > 0)
+                    // the others produce a warning. The name is compared with each field's Name,
+                    // not put into the XPath query.
+                    if (RunXPathQuery(xmlContentTypeDoc, "/Fields/sp:Field/@Name").Cast<XmlNode>().Any(n => n.Value == FieldName))
                     {
                         // FirstChild is the Method element built above, so each field lands after
                         // FileRef, ID and the content type field.
@@ -486,7 +489,7 @@ namespace KL_EXPORT_SP.Utility
 
             XmlDocument xmlQueryDoc = new XmlDocument();
             XmlElement xmlBatchQuery = xmlQueryDoc.CreateElement("Query");
-            xmlBatchQuery.InnerXml = "<Where><Eq><FieldRef Name=\"FileRef\" /><Value>" + SecurityElement.Escape(folder) + "</Value></Eq><Eq><FieldRef Name=\"FSObjType\" /><Value  Type=\"Integer\">1</Value></Eq></Where>";
+            xmlBatchQuery.InnerXml = "<Where><And><Eq><FieldRef Name=\"FileRef\" /><Value>" + SecurityElement.Escape(folder) + "</Value></Eq><Eq><FieldRef Name=\"FSObjType\" /><Value  Type=\"Integer\">1</Value></Eq></And></Where>";
             TraceLog.WriteLog(LogLevel.Verbose, "query:" + xmlBatchQuery.InnerXml);
             XmlNode xmlQueryOptions = xmlQueryDoc.CreateElement("QueryOptions");
             xmlQueryOptions.InnerXml = "<ViewAttributes Scope=\"RecursiveAll\" />";
@@ -551,11 +554,12 @@ namespace KL_EXPORT_SP.Utility
         /// </summary>
         private string UploadFile(string sourcePath, string destUrl)
         {
+            Stream streamIn = null;
             try
             {
                 Uri uriB = new Uri(destUrl);
 
-                Stream streamIn = File.OpenRead(sourcePath);
+                streamIn = File.OpenRead(sourcePath);
                 TraceLog.WriteLog(LogLevel.Verbose, "Open web request");
                 WebRequest hwr2 = WebRequest.Create(uriB);
                 TraceLog.WriteLog(LogLevel.Verbose, "PUT");
@@ -569,12 +573,13 @@ namespace KL_EXPORT_SP.Utility
                 if (status != "success")
                 {
                     TraceLog.WriteLog(LogLevel.Verbose, "Status" + status);
+                    hwr2.Abort();
                     return status;
                 }
                 else
                 {
                     outStream.Close();
-                    hwr2.GetResponse();
+                    hwr2.GetResponse().Close();
                 }
                 return "success";
             }
@@ -585,6 +590,11 @@ namespace KL_EXPORT_SP.Utility
             catch (Exception exp)
             {
                 return exp.Message;
+            }
+            finally
+            {
+                if (streamIn != null)
+                    streamIn.Close();
             }
         }
 
@@ -760,9 +770,9 @@ namespace KL_EXPORT_SP.Utility
         /// <returns>regular expression.</returns>
         public string GetEditFormatMoneyPattern()
         {
-            // With separator "." and 2 digits this gives "\d+(.\d{1,2})?". The separator is
-            // inserted as it is.
-            return "\\d+(" + this.NumberFormat.CurrencyDecimalSeparator +
+            // With separator "." and 2 digits this gives "\d+(\.\d{1,2})?". The separator is
+            // escaped.
+            return "\\d+(" + Regex.Escape(this.NumberFormat.CurrencyDecimalSeparator) +
                                 "\\d{1," + this.NumberFormat.CurrencyDecimalDigits.ToString()
                    + "})?";
         }

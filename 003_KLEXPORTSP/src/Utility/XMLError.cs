@@ -86,7 +86,7 @@ namespace KL_EXPORT_SP.Utility
             Console.WriteLine(errorType.ToString() + ":" + ErrorDescription);
             XmlElement errorElement = xmlDoc.CreateElement(errorType.ToString());
             XmlAttribute dateAtt = xmlDoc.CreateAttribute("date");
-            dateAtt.Value = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            dateAtt.Value = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             errorElement.Attributes.Append(dateAtt);
             XmlAttribute DescriptionAtt = xmlDoc.CreateAttribute("Description");
             DescriptionAtt.Value = ErrorDescription;
