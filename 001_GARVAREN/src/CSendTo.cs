@@ -31,6 +31,11 @@ namespace GARVAREN
 			// returns false, and any non-empty enableSSL, even "0", turns SSL on.
 			try
 			{			
+				// A client from an earlier connect is released before it is replaced.
+				if (client != null)
+				{
+					client.Dispose();
+				}
 				client = new SmtpClient(server);
 				
 				// Port
@@ -75,6 +80,10 @@ namespace GARVAREN
 						 	
 		public bool SmtpDisconnect ()
 		{
+			if (client != null)
+			{
+				client.Dispose();
+			}
 			return true;
 		}
 		
