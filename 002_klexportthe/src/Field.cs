@@ -9,7 +9,7 @@ namespace kl_export_the
 		/// <summary>
 		/// The constructor always overwrites the -1 initial value.
 		/// </summary>
-		private int _sFieldID = -1;
+		private int _iFieldID = -1;
 		private string  _sFieldName = "";
 		private bool _bIsRequired;
 		/// <summary>
@@ -19,7 +19,7 @@ namespace kl_export_the
 
 		public Field(int iID, string sName, bool bIsRequired, string sType)
 		{
-			_sFieldID = iID;
+			_iFieldID = iID;
 			_sFieldName = sName;
 			_bIsRequired = bIsRequired;
 			_sFieldType = sType;
@@ -29,7 +29,7 @@ namespace kl_export_the
 		{
 			get
 			{
-				return _sFieldID;
+				return _iFieldID;
 			}
 		}
 

@@ -260,10 +260,8 @@ namespace kl_export_the
 					{
 						// Only the last failing file's reason survives. It is wrapped, for example
 						// as "2/5 file(s) could not be exported - ...".
-						string tmp = _sLastError;
-
 						_sLastError = String.Format("{0}/{1} file(s) could not be exported - {2}.",
-													nbError, nodesFiles.Count, tmp);
+													nbError, nodesFiles.Count, _sLastError);
 						
 						return false;
 					}

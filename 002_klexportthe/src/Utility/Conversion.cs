@@ -543,12 +543,12 @@ namespace kl_export_the.Utility
 
 
 
-		public static string ToUserMoneyString(decimal dblValue, string format, string defaultValue)
+		public static string ToUserMoneyString(decimal decValue, string format, string defaultValue)
 		{
 			try
 			{
 				// The format is a .NET numeric format string. "C" turns 1234.5 into "$1,234.50".
-				return dblValue.ToString(format, new UserCultureInfo());
+				return decValue.ToString(format, new UserCultureInfo());
 			}
 			catch
 			{
@@ -556,9 +556,9 @@ namespace kl_export_the.Utility
 			}
 		}
 
-		public static string ToUserMoneyString(decimal dblValue, string format)
+		public static string ToUserMoneyString(decimal decValue, string format)
 		{
-			return ToUserMoneyString(dblValue, format, string.Empty);
+			return ToUserMoneyString(decValue, format, string.Empty);
 		}
 
 
@@ -570,8 +570,8 @@ namespace kl_export_the.Utility
 				if (objValue==null || objValue==DBNull.Value)
 					throw new Exception();
 
-				decimal dblValue = Convert.ToDecimal(objValue, new CultureInfo("en-US", false));
-				return ToUserMoneyString(dblValue, format, defaultValue);
+				decimal decValue = Convert.ToDecimal(objValue, new CultureInfo("en-US", false));
+				return ToUserMoneyString(decValue, format, defaultValue);
 			}
 			catch
 			{
@@ -622,8 +622,8 @@ namespace kl_export_the.Utility
 
 				// Normalises a user currency string to plain en-US text: "$1,234.50" becomes
 				// "1234.50", because decimal keeps its scale.
-				decimal dblValue = decimal.Parse(sValue, NumberStyles.Currency, new UserCultureInfo());
-				return dblValue.ToString("G", new CultureInfo("en-US", false));
+				decimal decValue = decimal.Parse(sValue, NumberStyles.Currency, new UserCultureInfo());
+				return decValue.ToString("G", new CultureInfo("en-US", false));
 			}
 			catch
 			{
@@ -644,8 +644,8 @@ namespace kl_export_the.Utility
 			{
 				// No provider is passed, so strings are read with the current culture. Null
 				// becomes 0, which gives "0".
-				decimal dblValue = Convert.ToDecimal(objValue);
-				return dblValue.ToString("G", new CultureInfo("en-US", false));
+				decimal decValue = Convert.ToDecimal(objValue);
+				return decValue.ToString("G", new CultureInfo("en-US", false));
 			}
 			catch
 			{
