@@ -45,19 +45,19 @@ namespace KL_EXPORT_SP
             xmlReader.Close();
             // Each value is "" when its element is absent, never null, so the checks below compare
             // with "".
-            request.Action = Program.GetNodeValueValue(xmlDoc, "/Request/Action");
-            request.ErrorFile = Program.GetNodeValueValue(xmlDoc, "/Request/ErrorFile");
-            request.OutputFile = Program.GetNodeValueValue(xmlDoc, "/Request/OutputFile");
-            request.Url = Program.GetNodeValueValue(xmlDoc, "/Request/Url");
-            request.LibraryID = Program.GetNodeValueValue(xmlDoc, "/Request/LibraryID");
-            request.ContentTypeID = Program.GetNodeValueValue(xmlDoc, "/Request/ContentTypeID");
-            request.Folder = Program.GetNodeValueValue(xmlDoc, "/Request/Folder");
-            request.LogFile = Program.GetNodeValueValue(xmlDoc, "/Request/LogFile");
-            request.LogLevel = Conversion.ToInt32(Program.GetNodeValueValue(xmlDoc, "/Request/LogLevel"), 0);
-            request.ExportFile = Program.GetNodeValueValue(xmlDoc, "/Request/ExportFile");
+            request.Action = Program.GetNodeValue(xmlDoc, "/Request/Action");
+            request.ErrorFile = Program.GetNodeValue(xmlDoc, "/Request/ErrorFile");
+            request.OutputFile = Program.GetNodeValue(xmlDoc, "/Request/OutputFile");
+            request.Url = Program.GetNodeValue(xmlDoc, "/Request/Url");
+            request.LibraryID = Program.GetNodeValue(xmlDoc, "/Request/LibraryID");
+            request.ContentTypeID = Program.GetNodeValue(xmlDoc, "/Request/ContentTypeID");
+            request.Folder = Program.GetNodeValue(xmlDoc, "/Request/Folder");
+            request.LogFile = Program.GetNodeValue(xmlDoc, "/Request/LogFile");
+            request.LogLevel = Conversion.ToInt32(Program.GetNodeValue(xmlDoc, "/Request/LogLevel"), 0);
+            request.ExportFile = Program.GetNodeValue(xmlDoc, "/Request/ExportFile");
             // The keep-alive path comes from the KeepAliveFile element. It is kept as StdOutFile
             // because console output is redirected into it below.
-            request.StdOutFile = Program.GetNodeValueValue(xmlDoc, "/Request/KeepAliveFile");
+            request.StdOutFile = Program.GetNodeValue(xmlDoc, "/Request/KeepAliveFile");
 
             // The log is opened before the keep-alive file so that a failure to open that file can
             // still be logged.
@@ -490,7 +490,7 @@ namespace KL_EXPORT_SP
         /// because the null result throws on InnerText, or when the xpath is invalid. It never
         /// returns null.
         /// </summary>
-        private static string GetNodeValueValue(XmlDocument xmlDoc, string xpath)
+        private static string GetNodeValue(XmlDocument xmlDoc, string xpath)
         {
             try
             {

@@ -340,9 +340,9 @@ namespace KL_EXPORT_SP.Utility
                 TraceLog.WriteLog(LogLevel.Information, "Update all fields");
                 XmlNode xmlUpdatedList = wsList.UpdateListItems(exDoc.LibraryID, xmlBatchELT);
                 wsList.Dispose();
-                XmlDocument ownershipsDocument = new XmlDocument();
-                ownershipsDocument.LoadXml(xmlUpdatedList.OuterXml);
-                XmlNamespaceManager mgr = new XmlNamespaceManager(ownershipsDocument.NameTable);
+                XmlDocument queryDocument = new XmlDocument();
+                queryDocument.LoadXml(xmlUpdatedList.OuterXml);
+                XmlNamespaceManager mgr = new XmlNamespaceManager(queryDocument.NameTable);
                 mgr.AddNamespace(SharePointNamespacePrefix, SharePointNamespaceURI);
                 mgr.AddNamespace(ListItemsNamespacePrefix, ListItemsNamespaceURI);
                 mgr.AddNamespace(PictureLibrariesNamespacePrefix, PictureLibrariesNamespaceURI);
@@ -350,14 +350,14 @@ namespace KL_EXPORT_SP.Utility
                 mgr.AddNamespace(DirectoryNamespacePrefix, DirectoryNamespaceURI);
                 // Only the first Result is read, which matches the single Method in the batch. Any
                 // code other than "0x00000000" ends the export with an error.
-                XmlNode codeNode = ownershipsDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorCode", mgr);
+                XmlNode codeNode = queryDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorCode", mgr);
                 string UpdateResult = codeNode.InnerText;
                 if (UpdateResult != "0x00000000")
                 {
                     TraceLog.WriteLog(LogLevel.Error, "Update return: " + UpdateResult + " --> "
-                        + ownershipsDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorText", mgr).InnerText);
+                        + queryDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorText", mgr).InnerText);
                     XMLLog.AddStatus("Error", "Update return: " + UpdateResult + " --> "
-                        + ownershipsDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorText", mgr).InnerText);
+                        + queryDocument.SelectSingleNode("//sp:Results/sp:Result/sp:ErrorText", mgr).InnerText);
                     return;
                 }
                 else
@@ -535,16 +535,16 @@ namespace KL_EXPORT_SP.Utility
         /// </summary>
         private XmlNodeList RunXPathQuery(XmlNode XmlNodeToQuery, string XPathQuery)
         {
-            var ownershipsDocument = new XmlDocument();
-            ownershipsDocument.LoadXml(XmlNodeToQuery.OuterXml);
-            var mgr = new XmlNamespaceManager(ownershipsDocument.NameTable);
+            var queryDocument = new XmlDocument();
+            queryDocument.LoadXml(XmlNodeToQuery.OuterXml);
+            var mgr = new XmlNamespaceManager(queryDocument.NameTable);
             mgr.AddNamespace(SharePointNamespacePrefix, SharePointNamespaceURI);
             mgr.AddNamespace(ListItemsNamespacePrefix, ListItemsNamespaceURI);
             mgr.AddNamespace(PictureLibrariesNamespacePrefix, PictureLibrariesNamespaceURI);
             mgr.AddNamespace(WebPartsNamespacePrefix, WebPartsNamespaceURI);
             mgr.AddNamespace(DirectoryNamespacePrefix, DirectoryNamespaceURI);
             mgr.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
-            return ownershipsDocument.SelectNodes(XPathQuery, mgr);
+            return queryDocument.SelectNodes(XPathQuery, mgr);
         }
 
         /// <summary>
@@ -557,29 +557,29 @@ namespace KL_EXPORT_SP.Utility
             Stream streamIn = null;
             try
             {
-                Uri uriB = new Uri(destUrl);
+                Uri uri = new Uri(destUrl);
 
                 streamIn = File.OpenRead(sourcePath);
                 TraceLog.WriteLog(LogLevel.Verbose, "Open web request");
-                WebRequest hwr2 = WebRequest.Create(uriB);
+                WebRequest webRequest = WebRequest.Create(uri);
                 TraceLog.WriteLog(LogLevel.Verbose, "PUT");
-                hwr2.Method = "PUT";
-                hwr2.Proxy = webProxy;
-                hwr2.Timeout = -1;
-                hwr2.Credentials = CredentialCache.DefaultCredentials;
+                webRequest.Method = "PUT";
+                webRequest.Proxy = webProxy;
+                webRequest.Timeout = -1;
+                webRequest.Credentials = CredentialCache.DefaultCredentials;
 
-                Stream outStream = hwr2.GetRequestStream();
+                Stream outStream = webRequest.GetRequestStream();
                 string status = CopyStream(streamIn, outStream);
                 if (status != "success")
                 {
                     TraceLog.WriteLog(LogLevel.Verbose, "Status" + status);
-                    hwr2.Abort();
+                    webRequest.Abort();
                     return status;
                 }
                 else
                 {
                     outStream.Close();
-                    hwr2.GetResponse().Close();
+                    webRequest.GetResponse().Close();
                 }
                 return "success";
             }
