@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using KL_EXPORT_SP.WebServiceLists;
 using KL_EXPORT_SP.WebServiceSiteData;
@@ -180,7 +181,6 @@ namespace KL_EXPORT_SP.Utility
                 if (add && Enum.IsDefined(typeof(AllowedElement), node.Attributes["Type"].Value.ToString().ToUpper()))
                 {
                     TraceLog.WriteLog(LogLevel.Information, "Add field:" + node.Attributes["DisplayName"].Value);
-                    XmlElement xmlfield = xmlDocElt;
                     XmlNode nodec = node.Clone();
                     foreach (XmlAttribute attr in node.Attributes)
                     {
@@ -194,7 +194,7 @@ namespace KL_EXPORT_SP.Utility
                     }
                     // The imported field keeps its sp namespace, and Export's "/Fields/sp:Field"
                     // query depends on that.
-                    xmlfield.AppendChild(xmlDoc.ImportNode(nodec, true));
+                    xmlDocElt.AppendChild(xmlDoc.ImportNode(nodec, true));
                 }
             }
             return xmlDoc;
@@ -468,8 +468,7 @@ namespace KL_EXPORT_SP.Utility
                             // element stays without children.
                             if (subXml != null)
                             {
-                                XmlElement appNode = xmlElt;
-                                appNode.AppendChild(xmlDoc.ImportNode(subXml.DocumentElement, true));
+                                xmlElt.AppendChild(xmlDoc.ImportNode(subXml.DocumentElement, true));
                             }
                             xmlDoc.DocumentElement.AppendChild(xmlElt);
 
@@ -565,7 +564,7 @@ namespace KL_EXPORT_SP.Utility
                 TraceLog.WriteLog(LogLevel.Verbose, "PUT");
                 webRequest.Method = "PUT";
                 webRequest.Proxy = webProxy;
-                webRequest.Timeout = -1;
+                webRequest.Timeout = Timeout.Infinite;
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
 
                 Stream outStream = webRequest.GetRequestStream();
@@ -607,7 +606,7 @@ namespace KL_EXPORT_SP.Utility
                 var webRequest = (HttpWebRequest)WebRequest.Create(uri);
                 webRequest.Method = "PUT";
                 webRequest.Proxy = webProxy;
-                webRequest.Timeout = -1;
+                webRequest.Timeout = Timeout.Infinite;
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
                 // HTTP/1.0 without keep-alive makes each upload use its own connection.
                 webRequest.ProtocolVersion = HttpVersion.Version10;
